@@ -15,7 +15,7 @@ public sealed class DesktopPreferencesStore
         WriteIndented = true
     };
 
-    public async Task<SyneRen.DownloadAssistant.Models.DesktopPreferences> ReadAsync(CancellationToken cancellationToken)
+    public async Task<SyneRen.DownloadAssistant.Models.DesktopPreferences> ReadAsync(CancellationToken cancellationToken = default)
     {
         var path = PreferencesPath();
         if (!File.Exists(path))
@@ -41,7 +41,7 @@ public sealed class DesktopPreferencesStore
         }
     }
 
-    public async Task SaveAsync(SyneRen.DownloadAssistant.Models.DesktopPreferences preferences, CancellationToken cancellationToken)
+    public async Task SaveAsync(SyneRen.DownloadAssistant.Models.DesktopPreferences preferences, CancellationToken cancellationToken = default)
     {
         var path = PreferencesPath();
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -22,7 +22,7 @@ public sealed class DesktopUpdateChecker
         PropertyNameCaseInsensitive = true
     };
 
-    public async Task<DesktopUpdateInfo?> CheckAsync(CancellationToken cancellationToken)
+    public async Task<DesktopUpdateInfo?> CheckAsync(CancellationToken cancellationToken = default)
     {
         // Only absolute HTTPS manifest addresses are fetched; a missing setting gives no valid
         // address and stops here.

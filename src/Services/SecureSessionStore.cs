@@ -22,7 +22,7 @@ public sealed class SecureSessionStore
     /// </summary>
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("SyneRen.DownloadAssistant.v1");
 
-    public async Task<string?> ReadAsync(CancellationToken cancellationToken)
+    public async Task<string?> ReadAsync(CancellationToken cancellationToken = default)
     {
         if (OperatingSystem.IsWindows())
         {
@@ -39,7 +39,7 @@ public sealed class SecureSessionStore
         return null;
     }
 
-    public async Task SaveAsync(string refreshToken, CancellationToken cancellationToken)
+    public async Task SaveAsync(string refreshToken, CancellationToken cancellationToken = default)
     {
         // Blank tokens are ignored, leaving any stored session in place.
         if (string.IsNullOrWhiteSpace(refreshToken))
@@ -74,7 +74,7 @@ public sealed class SecureSessionStore
         }
     }
 
-    public async Task ClearAsync(CancellationToken cancellationToken)
+    public async Task ClearAsync(CancellationToken cancellationToken = default)
     {
         if (OperatingSystem.IsWindows())
         {

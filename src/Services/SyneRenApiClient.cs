@@ -34,7 +34,7 @@ public sealed class SyneRenApiClient : IDisposable
     public async Task<DesktopSessionResult> SignInAndGetCompaniesAsync(
         string email,
         string password,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         using var loginResponse = await _client.PostAsJsonAsync(
             "Users/login",
@@ -60,7 +60,7 @@ public sealed class SyneRenApiClient : IDisposable
         return new DesktopSessionResult(await GetManageableCompaniesAsync(cancellationToken), refreshToken);
     }
 
-    public async Task<DesktopSessionResult> RestoreSessionAsync(string refreshToken, CancellationToken cancellationToken)
+    public async Task<DesktopSessionResult> RestoreSessionAsync(string refreshToken, CancellationToken cancellationToken = default)
     {
         using var refreshResponse = await _client.PostAsJsonAsync(
             "Users/refreshToken",
@@ -110,7 +110,7 @@ public sealed class SyneRenApiClient : IDisposable
     public async Task<string> UploadAsync(
         ScannedTachographFile file,
         DesktopCompany company,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // The part names CompanyId, SourceType and File are the form fields the upload endpoint
         // receives; nameof ties the first to the model property.
@@ -157,7 +157,7 @@ public sealed class SyneRenApiClient : IDisposable
         int year,
         int month,
         DateTime? selectedDate,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var query = new List<string> { $"year={year}", $"month={month}" };
         // The driver filter is added only for positive ids, so null or 0 leaves the choice to the
@@ -189,7 +189,7 @@ public sealed class SyneRenApiClient : IDisposable
                ?? throw new InvalidOperationException("The driver calendar returned an empty response.");
     }
 
-    public async Task<DesktopInfringementDraft> GetInfringementDraftAsync(int findingId, CancellationToken cancellationToken)
+    public async Task<DesktopInfringementDraft> GetInfringementDraftAsync(int findingId, CancellationToken cancellationToken = default)
     {
         using var response = await _client.GetAsync(
             $"api/TachographImports/findings/{findingId}/infringement-draft",
@@ -205,7 +205,7 @@ public sealed class SyneRenApiClient : IDisposable
                ?? throw new InvalidOperationException("The infringement draft returned an empty response.");
     }
 
-    public async Task ConfirmInfringementAsync(DesktopInfringementDraft draft, CancellationToken cancellationToken)
+    public async Task ConfirmInfringementAsync(DesktopInfringementDraft draft, CancellationToken cancellationToken = default)
     {
         // Only the editable fields are posted: FindingId travels in the route, while CompanyId,
         // DriverId, the vehicle options and IsAlreadyConfirmed are not sent. PostAsJsonAsync

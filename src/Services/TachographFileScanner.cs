@@ -12,7 +12,7 @@ public sealed class TachographFileScanner
 {
     public Task<IReadOnlyList<ScannedTachographFile>> FindAsync(
         string folderPath,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // A token cancelled before the work starts cancels the task; during the walk, cancellation
         // is checked once per folder.

@@ -14,7 +14,7 @@ public sealed class UploadHistoryStore
     private const int MaximumEntries = 500;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
-    public async Task<IReadOnlyList<UploadHistoryItem>> ReadAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<UploadHistoryItem>> ReadAsync(CancellationToken cancellationToken = default)
     {
         var path = HistoryPath();
         if (!File.Exists(path))
@@ -35,7 +35,7 @@ public sealed class UploadHistoryStore
         }
     }
 
-    public async Task AddAsync(UploadHistoryItem item, CancellationToken cancellationToken)
+    public async Task AddAsync(UploadHistoryItem item, CancellationToken cancellationToken = default)
     {
         var items = (await ReadAsync(cancellationToken)).ToList();
         // Inserting at index 0 keeps the newest entry first, so trimming from MaximumEntries drops
