@@ -108,7 +108,7 @@ public sealed class MainWindowTests
 
         await window.Click("UploadAllButton");
         await Ui.Until(() => window.Text("FileCountText") == "2 files · 2 uploaded · 0 already uploaded · 0 failed", "the summary");
-        Assert.All(window.Files(), file => Assert.Equal("Uploaded", file.UploadStatus));
+        Assert.Equal(2, window.Find<ItemsControl>("FilesList").Texts().Count(text => text.Text == "Uploaded"));
         Assert.Equal(["Uploaded", "Uploaded"], (await new UploadHistoryStore().ReadAsync()).Select(item => item.Result));
 
         await window.Click("ScanButton");
