@@ -53,6 +53,12 @@ public partial class MainWindow : Window
     /// </summary>
     private TachographFolderMonitor? _folderMonitor;
     private DesktopUpdateInfo? _availableUpdate;
+    /// <summary>
+    /// While an upload runs, a rescan would replace the files being uploaded and re-enable the
+    /// buttons, so it is held back and run once the upload has finished.
+    /// </summary>
+    private bool _uploading;
+    private bool _rescanAfterUpload;
 
     public MainWindow()
     {
@@ -314,6 +320,12 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ScanSelectedFolderAsync(bool automaticScan)
     {
+        if (_uploading)
+        {
+            _rescanAfterUpload = true;
+            return;
+        }
+
         if (string.IsNullOrWhiteSpace(_selectedFolder))
         {
             NextStepText.Text = "Choose the folder or connected download device first.";
@@ -419,6 +431,7 @@ public partial class MainWindow : Window
         }
 
         SetWorking(true, "Preparing secure upload…");
+        _uploading = true;
         var uploaded = 0;
         var duplicates = 0;
         var failures = 0;
@@ -463,7 +476,13 @@ public partial class MainWindow : Window
         NextStepText.Text = failures == 0
             ? $"Upload complete: {uploaded} uploaded and processing; {duplicates} already uploaded."
             : $"Upload finished: {uploaded} uploaded, {duplicates} already uploaded and {failures} failed. Use ‘Retry failed’.";
+        _uploading = false;
         SetWorking(false);
+        if (_rescanAfterUpload)
+        {
+            _rescanAfterUpload = false;
+            await ScanSelectedFolderAsync(automaticScan: true);
+        }
     }
 
     private static string ShortError(string value)

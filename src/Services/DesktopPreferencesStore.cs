@@ -54,9 +54,9 @@ public sealed class DesktopPreferencesStore
     private static string PreferencesPath()
     {
         // Both platforms end in SyneRen/DownloadAssistant/preferences.json; on macOS the root is
-        // Library/Application Support inside the Documents special folder.
+        // Library/Application Support in the user's home folder.
         var root = OperatingSystem.IsMacOS()
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Library", "Application Support")
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
             : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         return Path.Combine(root, "SyneRen", "DownloadAssistant", "preferences.json");
     }

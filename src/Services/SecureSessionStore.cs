@@ -54,7 +54,8 @@ public sealed class SecureSessionStore
         else if (OperatingSystem.IsMacOS())
         {
             // -U updates an existing item for this service and account instead of failing on a
-            // duplicate.
+            // duplicate. A bare -w at the end makes the tool ask for the password and its retype,
+            // which are written to standard input, so the token never shows in the process list.
             var result = await RunMacKeychainAsync(new[]
             {
                 "add-generic-password",
@@ -63,9 +64,8 @@ public sealed class SecureSessionStore
                 MacServiceName,
                 "-a",
                 MacAccountName,
-                "-w",
-                refreshToken
-            }, cancellationToken);
+                "-w"
+            }, cancellationToken, $"{refreshToken}\n{refreshToken}\n");
 
             if (result is null)
             {
@@ -133,12 +133,13 @@ public sealed class SecureSessionStore
         return Path.Combine(localAppData, "SyneRen", "DownloadAssistant", "session.bin");
     }
 
-    private static async Task<string?> RunMacKeychainAsync(IEnumerable<string> arguments, CancellationToken cancellationToken)
+    private static async Task<string?> RunMacKeychainAsync(IEnumerable<string> arguments, CancellationToken cancellationToken, string? standardInput = null)
     {
         try
         {
             var startInfo = new ProcessStartInfo("/usr/bin/security")
             {
+                RedirectStandardInput = standardInput is not null,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -147,13 +148,18 @@ public sealed class SecureSessionStore
 
             foreach (var argument in arguments)
             {
-                // ArgumentList passes each value as a separate argument, so a token with spaces or
+                // ArgumentList passes each value as a separate argument, so a value with spaces or
                 // quotes reaches the tool unchanged.
                 startInfo.ArgumentList.Add(argument);
             }
 
             using var process = Process.Start(startInfo);
             if (process is null) return null;
+            if (standardInput is not null)
+            {
+                await process.StandardInput.WriteAsync(standardInput.AsMemory(), cancellationToken);
+                process.StandardInput.Close();
+            }
 
             // Standard output is drained before waiting for exit, so a full pipe cannot stall the
             // child process.

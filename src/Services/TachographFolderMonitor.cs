@@ -21,6 +21,11 @@ public sealed class TachographFolderMonitor : IDisposable
     /// to available.
     /// </summary>
     private bool _wasAvailable;
+    /// <summary>
+    /// Set by Dispose and cleared by Start, so a poll or watcher event that runs after Dispose
+    /// creates no new watcher or timer.
+    /// </summary>
+    private bool _disposed;
     private readonly object _sync = new();
 
     public event EventHandler? FolderAvailable;
@@ -33,6 +38,7 @@ public sealed class TachographFolderMonitor : IDisposable
 
     public void Start()
     {
+        lock (_sync) _disposed = false;
         // The first check runs immediately, so a folder already present raises FolderAvailable
         // right after Start.
         _availabilityTimer = new Timer(_ => CheckAvailability(), null, TimeSpan.Zero, TimeSpan.FromSeconds(5));
@@ -44,6 +50,7 @@ public sealed class TachographFolderMonitor : IDisposable
         {
             lock (_sync)
             {
+                if (_disposed) return;
                 var isAvailable = Directory.Exists(_folderPath);
                 if (isAvailable && _watcher == null)
                 {
@@ -55,6 +62,7 @@ public sealed class TachographFolderMonitor : IDisposable
                     
                     _watcher.Created += OnFileChanged;
                     _watcher.Changed += OnFileChanged;
+                    _watcher.Deleted += OnFileChanged;
                     _watcher.Renamed += OnFileRenamed;
                 }
                 else if (!isAvailable && _watcher != null)
@@ -79,6 +87,10 @@ public sealed class TachographFolderMonitor : IDisposable
         {
             // Ignore permission errors
         }
+        catch (ArgumentException)
+        {
+            // The folder vanished between the check and the watcher; the next poll sees it gone.
+        }
     }
 
     private void OnFileChanged(object sender, FileSystemEventArgs e)
@@ -95,6 +107,7 @@ public sealed class TachographFolderMonitor : IDisposable
     {
         lock (_sync)
         {
+            if (_disposed) return;
             // Debounce rapid file change events.
             _changeDebounceTimer ??= new Timer(_ =>
             {
@@ -114,6 +127,7 @@ public sealed class TachographFolderMonitor : IDisposable
     {
         lock (_sync)
         {
+            _disposed = true;
             _watcher?.Dispose();
             _availabilityTimer?.Dispose();
             _changeDebounceTimer?.Dispose();

@@ -147,9 +147,10 @@ public sealed class MainWindowTests
     {
         var folder = Directory.CreateTempSubdirectory("syneren-short-error-").FullName;
         File.WriteAllBytes(Path.Combine(folder, "empty.ddd"), []);
-        var removed = Ui.WriteDdd(folder, new string('x', 40) + ".ddd");
+        var removed = Ui.WriteDdd(Path.Combine(folder, "card"), new string('x', 40) + ".ddd");
         var window = await ScannedAsync(folder, 2);
-        File.Delete(removed);
+        // Moving the card's folder away starts no rescan, which a deleted .ddd file would.
+        Directory.Move(Path.Combine(folder, "card"), folder + "-away");
 
         await window.Click("UploadAllButton");
         await Ui.Until(() => window.Files().All(file => file.UploadStatus.StartsWith("Failed: ")), "both failures");
@@ -170,6 +171,28 @@ public sealed class MainWindowTests
 
         Ui.WriteDdd(folder, "arrived.ddd");
         await Ui.Until(() => window.Files().Any(file => file.FileName == "arrived.ddd"), "the new download");
+
+        // A download that arrives during an upload is listed once the upload has finished.
+        for (var index = 0; index < 4; index++) Ui.WriteDdd(folder, $"more-{index}.ddd");
+        await Ui.Until(() => window.Files().Count == 6, "six listed files");
+        var summaries = new List<string>();
+        var clickableWhileUploading = false;
+        window.Find<TextBlock>("FileCountText").PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TextBlock.TextProperty) summaries.Add((string)e.NewValue!);
+        };
+        window.Find<TextBlock>("NextStepText").PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TextBlock.TextProperty && ((string)e.NewValue!).StartsWith("Uploading "))
+                clickableWhileUploading |= window.Find<Button>("UploadAllButton").IsEnabled;
+        };
+        await window.Click("UploadAllButton");
+        Ui.WriteDdd(folder, "during-upload.ddd");
+        // The window's thread is held until the monitor has asked for a rescan.
+        Thread.Sleep(2000);
+        await Ui.Until(() => window.Files().Count == 7, "the download that arrived during the upload");
+        Assert.Contains("6 files · 6 uploaded · 0 already uploaded · 0 failed", summaries);
+        Assert.False(clickableWhileUploading);
         window.Close();
     }
 
