@@ -288,8 +288,7 @@ public partial class MainWindow : Window
 
     private async void ChooseFolderButton_Click(object? sender, RoutedEventArgs e)
     {
-        var storageProvider = StorageProvider;
-        var folders = await storageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Choose the folder or download device containing tachograph .ddd files",
             AllowMultiple = false

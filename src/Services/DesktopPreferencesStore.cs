@@ -5,6 +5,7 @@
  */
 using System.IO;
 using System.Text.Json;
+using SyneRen.DownloadAssistant.Models;
 
 namespace SyneRen.DownloadAssistant.Services;
 
@@ -15,7 +16,7 @@ public sealed class DesktopPreferencesStore
         WriteIndented = true
     };
 
-    public async Task<SyneRen.DownloadAssistant.Models.DesktopPreferences> ReadAsync(CancellationToken cancellationToken = default)
+    public async Task<DesktopPreferences> ReadAsync(CancellationToken cancellationToken = default)
     {
         var path = PreferencesPath();
         if (!File.Exists(path))
@@ -26,7 +27,7 @@ public sealed class DesktopPreferencesStore
         try
         {
             await using var stream = File.OpenRead(path);
-            var preferences = await JsonSerializer.DeserializeAsync<SyneRen.DownloadAssistant.Models.DesktopPreferences>(
+            var preferences = await JsonSerializer.DeserializeAsync<DesktopPreferences>(
                 stream,
                 JsonOptions,
                 cancellationToken);
@@ -41,7 +42,7 @@ public sealed class DesktopPreferencesStore
         }
     }
 
-    public async Task SaveAsync(SyneRen.DownloadAssistant.Models.DesktopPreferences preferences, CancellationToken cancellationToken = default)
+    public async Task SaveAsync(DesktopPreferences preferences, CancellationToken cancellationToken = default)
     {
         var path = PreferencesPath();
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
