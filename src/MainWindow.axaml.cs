@@ -512,7 +512,7 @@ public partial class MainWindow : Window
             // New items go to the top, matching the newest-first order of `RefreshHistoryAsync`,
             // and the list is trimmed to the same 500-item cap.
             _history.Insert(0, item);
-            while (_history.Count > 500) _history.RemoveAt(_history.Count - 1);
+            while (_history.Count > UploadHistoryStore.MaximumEntries) _history.RemoveAt(_history.Count - 1);
         }
         catch (Exception)
         {
@@ -525,7 +525,7 @@ public partial class MainWindow : Window
         var items = await _historyStore.ReadAsync();
         _history.Clear();
         // Sorts newest first and shows at most 500 items, whatever the store holds.
-        foreach (var item in items.OrderByDescending(item => item.OccurredAtUtc).Take(500)) _history.Add(item);
+        foreach (var item in items.OrderByDescending(item => item.OccurredAtUtc).Take(UploadHistoryStore.MaximumEntries)) _history.Add(item);
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace SyneRen.DownloadAssistant.Services;
 
 public sealed class UploadHistoryStore
 {
-    private const int MaximumEntries = 500;
+    public const int MaximumEntries = 500;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     public async Task<IReadOnlyList<UploadHistoryItem>> ReadAsync(CancellationToken cancellationToken = default)
